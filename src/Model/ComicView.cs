@@ -87,10 +87,11 @@ namespace ComicTool.Model
 
             // Lowers Scaling by 0.1, with a floor of 0.1. Rounding to two decimals stops drift:
             // 0.7 - 0.1 gives 0.6 rather than 0.59999. From 0.15 the result is 0.05, which is
-            // clamped to 0.1. Switching to FixedScaling makes the value take effect.
-            ZoomInCommand = new DelegateCommand(this, () =>{ Scaling = Math.Max(0.1, Math.Round(Scaling - 0.1, 2)); OnPropertyChanged("Scaling"); ScalingMode = ImageEditorScalingMode.FixedScaling; OnPropertyChanged("ScalingMode"); }, ComicIsLoaded);
+            // clamped to 0.1. The mode switches to FixedScaling first, so the page fit cannot
+            // overwrite the new value.
+            ZoomOutCommand = new DelegateCommand(this, () =>{ ScalingMode = ImageEditorScalingMode.FixedScaling; OnPropertyChanged("ScalingMode"); Scaling = Math.Max(0.1, Math.Round(Scaling - 0.1, 2)); OnPropertyChanged("Scaling"); }, ComicIsLoaded);
             // Raises Scaling by 0.1 with the same rounding, and there is no upper limit.
-            ZoomOutCommand = new DelegateCommand(this, () =>{ Scaling = Math.Max(0.1, Math.Round(Scaling + 0.1, 2)); OnPropertyChanged("Scaling"); ScalingMode = ImageEditorScalingMode.FixedScaling; OnPropertyChanged("ScalingMode"); }, ComicIsLoaded);
+            ZoomInCommand = new DelegateCommand(this, () =>{ ScalingMode = ImageEditorScalingMode.FixedScaling; OnPropertyChanged("ScalingMode"); Scaling = Math.Max(0.1, Math.Round(Scaling + 0.1, 2)); OnPropertyChanged("Scaling"); }, ComicIsLoaded);
 
 
             OpenFileCommand = new DelegateCommand(this, () => {
