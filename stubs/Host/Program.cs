@@ -9,7 +9,7 @@ namespace Host
     static class Program
     {
         /// <summary>Arguments: [--size WxH] [QUERY] [INPUT ...]; an INPUT is a key chord, click:TEXT,
-        /// type:TEXT, drop:PATH, select:N, mouse:KIND:NAME (down, up, move, enter, leave) or wait:MS.</summary>
+        /// type:TEXT, drop:PATH, select:[LIST:]N, mouse:KIND:NAME (down, up, move, enter, leave) or wait:MS.</summary>
         static void Main(string[] args)
         {
             var size = args.Length > 1 && args[0] == "--size" ? args[1].Split('x').Select(double.Parse).ToArray() : new[] { 1024.0, 768.0 };
@@ -30,7 +30,10 @@ namespace Host
                         break;
                     case "type": host.Type(part[1]); break;
                     case "drop": host.Drop(part[1]); break;
-                    case "select": host.Select(int.Parse(part[1])); break;
+                    case "select":
+                        var select = part[1].Split(':').Select(int.Parse).ToArray();
+                        host.Select(select.Last(), select.Length > 1 ? select[0] : 0);
+                        break;
                     case "wait": host.Pump(() => false, int.Parse(part[1])); break;
                     case "mouse":
                         var mouse = part[1].Split(':');

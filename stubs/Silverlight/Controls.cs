@@ -55,6 +55,7 @@ namespace System.Windows.Controls
         }
     }
 
+    [Markup.ContentProperty("Content")]
     public class ContentControl : Control
     {
         object content;

@@ -181,7 +181,6 @@ namespace System.Windows
         }
     }
 
-    [Markup.ContentProperty("Content")]
     public class FrameworkElement : UIElement
     {
         object dataContext;

@@ -126,10 +126,11 @@ namespace System.Windows
             All(Top).OfType<TextBox>().First().Text = text;
         }
 
-        public void Select(int index)
+        /// <summary>Selects an item of the top window's first list, or of another list.</summary>
+        public void Select(int index, int list = 0)
         {
-            var list = All(Top).OfType<ListBox>().First();
-            list.SelectedItem = list.ItemsSource.Cast<object>().ElementAt(index);
+            var box = All(Top).OfType<ListBox>().ElementAt(list);
+            box.SelectedItem = box.Items.ElementAt(index);
         }
 
         public string Screen()

@@ -240,6 +240,7 @@ namespace ComicTool.Tests
             host.Click("-");
             host.Key("Ctrl+Down");
             Assert.Equal(0.1, Main.Container.Scaling);
+            Assert.Throws<ArgumentOutOfRangeException>(() => Main.Container.Scaling = 0);
             host.Key("Ctrl+Alt+A");
             Assert.Equal(1.95, Main.Container.Scaling, 6);
             host.Click("+");
@@ -311,6 +312,7 @@ namespace ComicTool.Tests
             Assert.Equal(new[] { "c.PNG", "b.png", "a.jpg" }, Names(Comic.Pages));
             host.Click("Close");
             Assert.Empty(host.Windows);
+            Assert.Equal("Page -1", new IndexPageDisplayConverter().Convert(Comic.Pages[0], null, Comic.DeletedPages, null));
         }
 
         [Fact]
@@ -400,7 +402,7 @@ namespace ComicTool.Tests
         }
 
         [Fact]
-        public void AFileThatIsNotAZipIsReportedToThePageAndTheAppGoesOn()
+        public void AFileThatIsNotAZipOrAnUnreachableUrlIsReportedToThePageAndTheAppGoesOn()
         {
             Start();
             var bad = Path.Combine(dir, "bad.cbz");
@@ -408,6 +410,11 @@ namespace ComicTool.Tests
             host.Drop(bad);
             host.Pump();
             Assert.Contains("throw new Error(\"Unhandled Error in Silverlight Application", errors.ToString());
+            errors.GetStringBuilder().Clear();
+            host.Click("Open URL");
+            host.Type("http://127.0.0.1:1/c.cbz");
+            host.Click("OK");
+            Assert.True(host.Pump(() => errors.ToString().Contains("Unhandled Error")));
             host.Drop(Cbz("c.cbz"));
             Assert.True(host.Pump(Loaded));
         }
