@@ -14,11 +14,7 @@ namespace System.Windows
 {
     public delegate void PropertyChangedCallback(DependencyObject d, DependencyPropertyChangedEventArgs e);
 
-    public class DependencyPropertyChangedEventArgs : EventArgs
-    {
-        public object OldValue { get; internal set; }
-        public object NewValue { get; internal set; }
-    }
+    public class DependencyPropertyChangedEventArgs : EventArgs { }
 
     public class PropertyMetadata
     {
@@ -65,7 +61,7 @@ namespace System.Windows
             if (Equals(old, value))
                 return;
             if (dp.Changed != null)
-                dp.Changed(this, new DependencyPropertyChangedEventArgs { OldValue = old, NewValue = value });
+                dp.Changed(this, new DependencyPropertyChangedEventArgs());
             RaiseChanged(dp.Name);
         }
 
