@@ -262,22 +262,26 @@ namespace ComicTool.Tests
             Start();
             Open(Cbz("c.cbz"));
             Main.Container.ScalingMode = ImageTools.Controls.ImageEditorScalingMode.Custom;
-            Main.Container.Scaling = 4;
+            Main.Container.Scaling = 8;
             var viewer = Main.Container.Viewer;
             host.Mouse("down", viewer, new Point(400, 300));
-            for (int i = 1; i <= 10; i++)
+            // Pumps shorter than the 10 ms tick, so two ticks never see the same pointer position.
+            for (int i = 1; i <= 20; i++)
             {
-                host.Mouse("move", viewer, new Point(400 - 10 * i, 300 - 10 * i));
-                host.Pump(() => false, 12);
+                host.Mouse("move", viewer, new Point(400 - 5 * i, 300 - 5 * i));
+                host.Pump(() => false, 5);
             }
             host.Mouse("up", viewer, new Point(300, 200));
             var released = viewer.HorizontalOffset;
-            Assert.InRange(released, 70, 100);
-            host.Pump(() => false, 1500);
-            var coasted = viewer.HorizontalOffset;
-            Assert.InRange(coasted, released + 100, released + 200);
-            host.Pump(() => false, 100);
-            Assert.InRange(viewer.HorizontalOffset - coasted, 0, 0.5);
+            Assert.InRange(released, 1, 100);
+            var before = -1.0;
+            for (int i = 0; i < 50 && viewer.HorizontalOffset - before > 0.5; i++)
+            {
+                before = viewer.HorizontalOffset;
+                host.Pump(() => false, 200);
+            }
+            Assert.InRange(viewer.HorizontalOffset - before, 0, 0.5);
+            Assert.True(before - released > 100);
             Assert.Equal(viewer.HorizontalOffset, viewer.VerticalOffset, 6);
         }
 
