@@ -25,7 +25,6 @@ namespace ComicTool.Model
         WebClient client;
         byte[] original;
         volatile bool disposed;
-        bool loaded;
 
         public event EventHandler<ComicLoadingProgressEventArgs> ComicLoadingProgress;
         public event EventHandler ComicLoadingCompleted;
@@ -44,9 +43,11 @@ namespace ComicTool.Model
                 if (e.Error != null)
                     Fail(e.Error);
                 else if (!e.Cancelled)
-                    Run(() => Extract(original = e.Result));
+                    ThreadPool.QueueUserWorkItem(x => Run(() => Extract(original = e.Result)));
             };
-            ThreadPool.QueueUserWorkItem(s => Run(() => client.DownloadDataAsync(url)));
+            // WebClient raises its events on the UI thread, in order, through its synchronization
+            // context.
+            client.DownloadDataAsync(url);
         }
 
         public ObservableCollection<Page> Pages { get; private set; } = new ObservableCollection<Page>();
@@ -97,7 +98,6 @@ namespace ComicTool.Model
                     Pages.Add(page);
                     page.SetupSource();
                 }
-                loaded = true;
                 CurrentIndex = 0;
                 RefreshCurrentPage();
                 if (ComicLoadingCompleted != null)
@@ -126,14 +126,11 @@ namespace ComicTool.Model
             Post(() => ExceptionDispatchInfo.Throw(e));
         }
 
-        /// <summary>
-        /// WebClient may report progress late, after the load: that is dropped.
-        /// </summary>
         void Progress(string text, int? percent)
         {
             Post(() =>
             {
-                if (!loaded && ComicLoadingProgress != null)
+                if (ComicLoadingProgress != null)
                     ComicLoadingProgress(this, new ComicLoadingProgressEventArgs(text, percent));
             });
         }

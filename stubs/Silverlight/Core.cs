@@ -526,6 +526,14 @@ namespace System.Windows.Threading
         }
     }
 
+    /// <summary>Runs posted callbacks on the UI thread, as the dispatcher's work.</summary>
+    class DispatcherSynchronizationContext : System.Threading.SynchronizationContext
+    {
+        Dispatcher dispatcher;
+        internal DispatcherSynchronizationContext(Dispatcher dispatcher) { this.dispatcher = dispatcher; }
+        public override void Post(System.Threading.SendOrPostCallback d, object state) { dispatcher.BeginInvoke(() => d(state)); }
+    }
+
     public class DispatcherTimer
     {
         Dispatcher dispatcher = Deployment.Current.Dispatcher;

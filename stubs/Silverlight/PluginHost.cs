@@ -29,6 +29,7 @@ namespace System.Windows
         {
             var host = new PluginHost();
             Deployment.Current = new Deployment { Dispatcher = host.dispatcher };
+            SynchronizationContext.SetSynchronizationContext(new DispatcherSynchronizationContext(host.dispatcher));
             HtmlPage.Document = new HtmlDocument
             {
                 QueryString = query.Split('&').Where(q => q.Contains('=')).Select(q => q.Split('=', 2))

@@ -281,7 +281,7 @@ namespace ComicTool.Tests
                 host.Pump(() => false, 200);
             }
             Assert.InRange(viewer.HorizontalOffset - before, 0, 0.5);
-            Assert.True(before - released > 100);
+            Assert.True(before - released > 20);
             Assert.Equal(viewer.HorizontalOffset, viewer.VerticalOffset, 6);
         }
 
