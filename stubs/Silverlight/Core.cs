@@ -62,13 +62,8 @@ namespace System.Windows
                 return;
             if (dp.Changed != null)
                 dp.Changed(this, new DependencyPropertyChangedEventArgs());
-            RaiseChanged(dp.Name);
-        }
-
-        internal void RaiseChanged(string name)
-        {
             if (Changed != null)
-                Changed(name);
+                Changed(dp.Name);
         }
     }
 

@@ -62,7 +62,7 @@ namespace System.Windows
                 lock (dispatcher.Work)
                     if (dispatcher.Work.Count > 0)
                         work = dispatcher.Work.Dequeue();
-                var timer = dispatcher.Timers.FirstOrDefault(t => t.Due <= DateTime.UtcNow);
+                var timer = work == null ? dispatcher.Timers.FirstOrDefault(t => t.Due <= DateTime.UtcNow) : null;
                 if (work != null)
                 {
                     Run(work);

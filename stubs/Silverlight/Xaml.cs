@@ -91,14 +91,16 @@ namespace System.Windows
             if (o is FrameworkTemplate)
                 ((FrameworkTemplate)o).Xml = x.Elements().First();
             else
+            {
+                var content = type.GetCustomAttribute<ContentPropertyAttribute>();
                 foreach (var c in x.Elements())
                 {
                     var dot = c.Name.LocalName.IndexOf('.');
-                    var content = type.GetCustomAttribute<ContentPropertyAttribute>();
                     var p = type.GetProperty(dot >= 0 ? c.Name.LocalName.Substring(dot + 1) : content == null ? "" : content.Name);
                     foreach (var e in dot >= 0 ? c.Elements() : new[] { c })
                         Put(o, p, e);
                 }
+            }
             stack.RemoveAt(stack.Count - 1);
         }
 
