@@ -75,6 +75,10 @@ namespace ComicTool
             var con = d as ImageEditorContainerEx;
             if (con != null)
             {
+                if (e.OldValue != null)
+                {
+                    ((ExtendedImage)e.OldValue).LoadingCompleted -= con.Source_LoadingCompleted;
+                }
                 con.OnSourceChanged();
 
             }
@@ -481,15 +485,16 @@ namespace ComicTool
                         var containerRatio = _scrollViewer.ViewportWidth/(_scrollViewer.ViewportHeight);
                         if (containerRatio > Source.PixelRatio)
                         {
-                            // Fits whichever side is tighter, leaving a 20 px margin. For example,
+                            // Fits whichever side is tighter, leaving a 20 px margin but at least 1 px,
+                            // as Scaling must stay above zero. For example,
                             // a 1000x800 viewport with a 1200x1800 image gives ratio 1.25 > 0.667,
                             // so the width is 780 * 0.667 = 520 and Scaling is 520 / 1200, about
                             // 0.433.
-                            Scaling = Math.Max(0, _scrollViewer.ViewportHeight - 20)*Source.PixelRatio;
+                            Scaling = Math.Max(1, _scrollViewer.ViewportHeight - 20)*Source.PixelRatio;
                         }
                         else
                         {
-                            Scaling = Math.Max(0, _scrollViewer.ViewportWidth - 20);
+                            Scaling = Math.Max(1, _scrollViewer.ViewportWidth - 20);
                         }
 
                         // Setting the property re-enters ScaleImage through OnScalingChanged. The

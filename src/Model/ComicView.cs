@@ -164,7 +164,7 @@ namespace ComicTool.Model
             var currentIndex = Comic.CurrentIndex + 1;
             if (currentIndex >= Comic.Pages.Count)
             {
-                currentIndex = Comic.Pages.Count; 
+                currentIndex = Comic.Pages.Count - 1;
             }
             Comic.CurrentIndex = currentIndex;
             OnPropertyChanged("Comic");

@@ -14,7 +14,7 @@ namespace System.Windows
 {
     public delegate void PropertyChangedCallback(DependencyObject d, DependencyPropertyChangedEventArgs e);
 
-    public class DependencyPropertyChangedEventArgs : EventArgs { }
+    public class DependencyPropertyChangedEventArgs : EventArgs { public object OldValue { get; internal set; } }
 
     public class PropertyMetadata
     {
@@ -61,7 +61,7 @@ namespace System.Windows
             if (Equals(old, value))
                 return;
             if (dp.Changed != null)
-                dp.Changed(this, new DependencyPropertyChangedEventArgs());
+                dp.Changed(this, new DependencyPropertyChangedEventArgs { OldValue = old });
             if (Changed != null)
                 Changed(dp.Name);
         }

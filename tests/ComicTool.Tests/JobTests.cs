@@ -98,12 +98,12 @@ namespace ComicTool.Tests
             return url + Path.GetFileName(path);
         }
 
-        void Start(string query = "")
+        void Start(string query = "", double width = 800, double height = 600)
         {
             // Each plug-in instance starts with fresh statics, as in its own application domain.
             typeof(ShortcutKeyManager).GetField("instance", BindingFlags.Static | BindingFlags.NonPublic)
                 .SetValue(null, Activator.CreateInstance(typeof(ShortcutKeyManager), true));
-            host = PluginHost.Start(() => new App(), query, 800, 600);
+            host = PluginHost.Start(() => new App(), query, width, height);
             host.Pump();
         }
 
@@ -157,6 +157,11 @@ namespace ComicTool.Tests
             Assert.Equal(780 / 400.0, Main.Container.Scaling, 6);
             Assert.Contains("page 780x390 in 800x600 at 0,0", host.Screen());
             Assert.False(Comic.Pages[3].IsLoaded);
+            // A viewport within the margin still fits the page, at 1 px.
+            Start("", 20, 20);
+            Open(Cbz("small.cbz"));
+            Assert.Equal(1 / 400.0, Main.Container.Scaling, 6);
+            Assert.Equal("", errors.ToString());
         }
 
         [Fact]
@@ -215,6 +220,8 @@ namespace ComicTool.Tests
             host.Key("Ctrl+Right");
             Assert.Equal(2, Comic.CurrentIndex);
             Assert.False(host.Click("Next"));
+            View.NextCommand.Execute(null);
+            Assert.Equal(2, Comic.CurrentIndex);
             host.Click("Previous");
             host.Key("Ctrl+Left");
             host.Key("Ctrl+Left");
