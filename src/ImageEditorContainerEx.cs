@@ -19,8 +19,8 @@ namespace ComicTool
     /// uses an explicit Scaling (Custom), and it can be dragged with coasting momentum. The
     /// template must supply parts named "ScrollViewer" and "Image".
     /// </summary>
-    [TemplatePart(Name = "ScrollViewer", Type = typeof(ScrollViewer))]
-    [TemplatePart(Name = "Image", Type = typeof(AnimatedImage))]
+    [TemplatePart(Name = ScrollViewerElementPart, Type = typeof(ScrollViewer))]
+    [TemplatePart(Name = ImagePart, Type = typeof(AnimatedImage))]
     public class ImageEditorContainerEx : Control
     {
         #region public int RequiredSelectionHeight
@@ -266,7 +266,7 @@ namespace ComicTool
 
         private void WrappedScrollViewer_MouseMove(object sender, MouseEventArgs e)
         {
-            _currentPoint = e.GetPosition((UIElement)_scrollViewer);
+            _currentPoint = e.GetPosition(_scrollViewer);
             // Dragging begins on the first move after a press. That starts the polling timer.
             if (_mouseDown && !_isDragging)
             {
@@ -279,7 +279,7 @@ namespace ComicTool
         {
             // All three points start equal so both velocities start at zero. Clearing Momentum
             // stops a page that is still coasting.
-            _previousPreviousPoint = _previousPoint = _currentPoint = e.GetPosition((UIElement)_scrollViewer);
+            _previousPreviousPoint = _previousPoint = _currentPoint = e.GetPosition(_scrollViewer);
             Momentum = new Vector(0, 0);
             BeginDrag();
         }
@@ -368,7 +368,7 @@ namespace ComicTool
             {
                 _dragScrollTimer = new DispatcherTimer();
                 _dragScrollTimer.Tick += TickDragScroll;
-                _dragScrollTimer.Interval = new TimeSpan(0, 0, 0, 0, 10);
+                _dragScrollTimer.Interval = TimeSpan.FromMilliseconds(DRAG_POLLING_INTERVAL);
                 _dragScrollTimer.Start();
             }
         }
@@ -379,7 +379,7 @@ namespace ComicTool
             {
                 // The viewer's own bounds in its own coordinates. Scrolling happens only while the
                 // pointer is inside.
-                var transform = _scrollViewer.TransformToVisual(_scrollViewer as UIElement);
+                var transform = _scrollViewer.TransformToVisual(_scrollViewer);
                 Point offset = transform.Transform(new Point(0, 0));
                 Rect extents = new Rect(offset, _scrollViewer.RenderSize);
 
@@ -480,8 +480,7 @@ namespace ComicTool
                 {
                     if (this.Source != null && this.Source.IsFilled)
                     {
-                        // This local shadows the Scaling property inside this block only.
-                        double Scaling = 0;
+                        double width = 0;
                         var containerRatio = _scrollViewer.ViewportWidth/(_scrollViewer.ViewportHeight);
                         if (containerRatio > Source.PixelRatio)
                         {
@@ -490,24 +489,22 @@ namespace ComicTool
                             // a 1000x800 viewport with a 1200x1800 image gives ratio 1.25 > 0.667,
                             // so the width is 780 * 0.667 = 520 and Scaling is 520 / 1200, about
                             // 0.433.
-                            Scaling = Math.Max(1, _scrollViewer.ViewportHeight - 20)*Source.PixelRatio;
+                            width = Math.Max(1, _scrollViewer.ViewportHeight - 20)*Source.PixelRatio;
                         }
                         else
                         {
-                            Scaling = Math.Max(1, _scrollViewer.ViewportWidth - 20);
+                            width = Math.Max(1, _scrollViewer.ViewportWidth - 20);
                         }
 
                         // Setting the property re-enters ScaleImage through OnScalingChanged. The
                         // second pass computes the same value, so no further change is raised.
-                        this.Scaling = Scaling/this.Source.PixelWidth;
+                        this.Scaling = width/this.Source.PixelWidth;
                     }
                 }
 
-                // Here Scaling is the property again. It is 0 until first set, so nothing is sized
-                // before then.
+                // Scaling is 0 until first set, so nothing is sized before then.
                 if (Scaling > 0)
                 {
-                    var oldFactor = _scaleFactor;
                     _scaleFactor = Scaling;
                     if (Source != null)
                     {
