@@ -16,11 +16,11 @@ namespace ComicTool
         /// The window's DataContext is the ComicView, but every edit goes straight to the lists of
         /// its Comic.
         /// </summary>
-        public EditPages(ComicView comic)
+        public EditPages(ComicView view)
         {
             InitializeComponent();
-            DataContext = comic;
-            this.comic = comic.Comic;
+            DataContext = view;
+            this.comic = view.Comic;
         }
 
         /// <summary>
@@ -47,10 +47,10 @@ namespace ComicTool
             if (page != null)
             {
                 comic.DeletedPages.Remove(page);  
-                var idx = pages.SelectedItem as Page;
-                if(idx!=null)
+                var selected = pages.SelectedItem as Page;
+                if(selected!=null)
                 {
-                    var pos = comic.Pages.IndexOf(idx);
+                    var pos = comic.Pages.IndexOf(selected);
                     comic.Pages.Insert(pos, page);
                 }
                 else

@@ -11,7 +11,7 @@ namespace ComicTool
 {
     public partial class MainPage : UserControl
     {
-        private ComicView comic = null;
+        private ComicView view = null;
         
         public MainPage()
         {
@@ -20,24 +20,24 @@ namespace ComicTool
             Utility.Dispatcher = Dispatcher;
             InitializeComponent();
             Drop += MainPage_Drop;
-            comic = new ComicView();
-            DataContext = comic;
+            view = new ComicView();
+            DataContext = view;
 			// A "c" query value opens that comic before the page has loaded; without the key the
 			// reader starts empty.
 			string path;
 			if(HtmlPage.Document.QueryString.TryGetValue("c", out path))
-                comic.Load(path);			
+                view.Load(path);			
 			Loaded += MainPage_Loaded;
         }
 
         void MainPage_Loaded(object sender, RoutedEventArgs e)
         {
             ShortcutKeyManager.Instance.AddListener(this);
-            ShortcutKeyManager.Instance.AddShortcut(ModifierKeys.Control | ModifierKeys.Alt, Key.O, comic.OpenURLCommand );
-            ShortcutKeyManager.Instance.AddShortcut(ModifierKeys.Control | ModifierKeys.Alt, Key.E, comic.EditComicCommand );
-            ShortcutKeyManager.Instance.AddShortcut(ModifierKeys.None, Key.Space, comic.NextCommand );
-            ShortcutKeyManager.Instance.AddShortcut(ModifierKeys.Control, Key.Right, comic.NextCommand );
-            ShortcutKeyManager.Instance.AddShortcut(ModifierKeys.Control, Key.Left, comic.PreviousCommand );
+            ShortcutKeyManager.Instance.AddShortcut(ModifierKeys.Control | ModifierKeys.Alt, Key.O, view.OpenURLCommand );
+            ShortcutKeyManager.Instance.AddShortcut(ModifierKeys.Control | ModifierKeys.Alt, Key.E, view.EditComicCommand );
+            ShortcutKeyManager.Instance.AddShortcut(ModifierKeys.None, Key.Space, view.NextCommand );
+            ShortcutKeyManager.Instance.AddShortcut(ModifierKeys.Control, Key.Right, view.NextCommand );
+            ShortcutKeyManager.Instance.AddShortcut(ModifierKeys.Control, Key.Left, view.PreviousCommand );
             // The zoom handlers ignore their arguments, so passing nulls from a shortcut is
             // enough.
             ShortcutKeyManager.Instance.AddShortcut(ModifierKeys.Control, Key.Up, () => Button_Click_4(null, null) );
@@ -84,7 +84,7 @@ namespace ComicTool
             FileInfo[] files = e.Data.GetData(DataFormats.FileDrop) as FileInfo[];
             // Only the first dropped file is opened; any others are ignored.
             if (files.Length > 0)
-                comic.Load(files[0]);
+                view.Load(files[0]);
         }
 
         private void grid_MouseEnter(object sender, MouseEventArgs e)
@@ -106,8 +106,8 @@ namespace ComicTool
         private void Grid_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             // A click on the page only advances when the command allows it.
-            if (comic.NextCommand.CanExecute(null))
-                comic.NextCommand.Execute(null);
+            if (view.NextCommand.CanExecute(null))
+                view.NextCommand.Execute(null);
         }
 
     }

@@ -38,12 +38,12 @@ namespace ComicTool
                         && this.keysToShortcuts.TryGetValue(e.Key, out currentKeyShortcut))
                     {
                         // The set is copied so the intersection does not change the stored set.
-                        var any = new HashSet<Shortcut>(currentKeyShortcut);
+                        var matching = new HashSet<Shortcut>(currentKeyShortcut);
 
-                        any.IntersectWith(currentModifierShortcut);
+                        matching.IntersectWith(currentModifierShortcut);
 
                         // Every shortcut registered with the same key and modifiers runs.
-                        Utility.ForEach(any, sc => sc.Execute());
+                        Utility.ForEach(matching, sc => sc.Execute());
                     }
                 };
         }
