@@ -419,7 +419,7 @@ namespace ComicTool.Tests
             var bad = Path.Combine(dir, "bad.cbz");
             File.WriteAllText(bad, "not a zip");
             host.Drop(bad);
-            host.Pump();
+            host.Pump(() => errors.ToString().Contains("Unhandled Error"));
             Assert.Contains("throw new Error(\"Unhandled Error in Silverlight Application", errors.ToString());
             errors.GetStringBuilder().Clear();
             host.Click("Open URL");
