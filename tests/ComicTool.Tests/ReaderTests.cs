@@ -19,16 +19,16 @@ using Xunit;
 namespace ComicTool.Tests
 {
     /// <summary>
-    /// One test a job of the reader, each through the app as the plug-in starts it.
+    /// The reader's tasks, each through the app as the plug-in starts it.
     /// </summary>
-    public class JobTests : IDisposable
+    public class ReaderTests : IDisposable
     {
         readonly string dir = Directory.CreateTempSubdirectory().FullName;
         readonly StringWriter errors = new StringWriter();
         PluginHost host;
         HttpListener server;
 
-        public JobTests()
+        public ReaderTests()
         {
             Console.SetError(errors);
         }
