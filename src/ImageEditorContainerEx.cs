@@ -200,7 +200,6 @@ namespace ComicTool
 
 
         private ScrollViewer _scrollViewer;
-        private double _scaleFactor;
         private AnimatedImage _imageElement;
         #endregion
         /// <summary>
@@ -505,7 +504,6 @@ namespace ComicTool
                 // Scaling is 0 until first set, so nothing is sized before then.
                 if (Scaling > 0)
                 {
-                    _scaleFactor = Scaling;
                     if (Source != null)
                     {
                         // The element is sized in pixels. Once it is larger than the viewport, the
